@@ -149,6 +149,12 @@ namespace Digipeater_interface_v0
                                 }
                             }
                         }
+                        else
+                        {
+                            // End of stream: the TNC closed the connection.
+                            Reconnect();
+                            Thread.Sleep(1000);
+                        }
                     }
                 }
                 catch (Exception Exception)
