@@ -177,7 +177,7 @@ namespace Digipeater_interface_v0
             byte TFEND = 0xDC;
 
             var ByteLength = input.Length;
-            byte[] output = new byte[ByteLength + 300];
+            byte[] output = new byte[ByteLength * 2 + 3];
 
             output[index++] = FEND;
             output[index++] = 0; // Identifier for KISS RF packet
