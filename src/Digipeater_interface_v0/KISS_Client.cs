@@ -45,7 +45,7 @@ namespace Digipeater_interface_v0
         {
             // The status callback is invoked from this and the reconnect pool thread, so a Windows
             // Forms handler must marshal to the UI thread itself.
-            Task rxTask = new Task(() => ((Action)(() => RX(process)))());
+            Task rxTask = new Task(() => RX(process));
             rxTask.Start();
         }
         void update_callback_default(bool status) { }
@@ -65,7 +65,7 @@ namespace Digipeater_interface_v0
         /// </summary>
         void RX(Func<byte[], bool> process)
         {
-            Task reconnection = new Task(() => ((Action)(() => ReconnectThread()))());
+            Task reconnection = new Task(() => ReconnectThread());
             reconnection.Start();
             byte[] rx_buffer = new byte[100000];
             bool escaped = false;
@@ -110,7 +110,7 @@ namespace Digipeater_interface_v0
                                 }
                                 else
                                 {
-                                    if (x == (byte)0xC0)
+                                    if (x == 0xC0)
                                     {
                                         // The first 0xC0 opens a frame and the next one closes it.
                                         // Example: C0 00 41 42 C0 buffers 00 41 42 and passes 41
