@@ -157,7 +157,7 @@ namespace Digipeater_interface_v0
                         }
                     }
                 }
-                catch (Exception Exception)
+                catch (Exception)
                 {
                     Reconnect();
                     Thread.Sleep(1000);
@@ -225,7 +225,7 @@ namespace Digipeater_interface_v0
                         // closed. Failure is only logged so the reconnect still proceeds.
                         tcpclnt.GetStream().Close();
                     }
-                    catch (Exception Exception)
+                    catch (Exception)
                     {
                         Console.WriteLine("Could not close stream");
                     }
@@ -233,7 +233,7 @@ namespace Digipeater_interface_v0
                     {
                         tcpclnt.Close();
                     }
-                    catch (Exception Exception)
+                    catch (Exception)
                     {
                         Console.WriteLine("Could not close socket");
                     }
@@ -269,7 +269,7 @@ namespace Digipeater_interface_v0
                     Reconnect();
                 }
             }
-            catch (Exception Exception)
+            catch (Exception)
             {
                 Reconnect();
             }
@@ -306,7 +306,7 @@ namespace Digipeater_interface_v0
                 return true;
 
             }
-            catch (Exception Exception)
+            catch (Exception)
             {
                 callback(false);
                 return false;
