@@ -81,7 +81,7 @@ namespace Digipeater_interface_v0
                 {
                     if (stm != null)
                     {
-                        int Received = stm.Read(transfer, 0, 250);
+                        int Received = stm.Read(transfer, 0, transfer.Length);
                         if (Received > 0)
                         {
                             for (int i = 0; i < Received; i++)
