@@ -70,7 +70,7 @@ namespace Digipeater_interface_v0
             byte[] rx_buffer = new byte[100000];
             bool escaped = false;
             int counter = 0;
-            bool doubleBuffer = true;
+            bool outsideFrame = true;
             bool overflow = false;
 
 
@@ -115,14 +115,14 @@ namespace Digipeater_interface_v0
                                         // The first 0xC0 opens a frame and the next one closes it.
                                         // Example: C0 00 41 42 C0 buffers 00 41 42 and passes 41
                                         // 42 to process.
-                                        if (doubleBuffer)
+                                        if (outsideFrame)
                                         {
-                                            doubleBuffer = false;
+                                            outsideFrame = false;
                                             continue; //the next character should be an identifier of the kind of byte array
                                         }
                                         else
                                         {
-                                            doubleBuffer = true;
+                                            outsideFrame = true;
                                         }
                                         
                                         // The first buffered byte is the KISS type byte, so it is
