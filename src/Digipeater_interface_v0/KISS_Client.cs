@@ -292,8 +292,8 @@ namespace Digipeater_interface_v0
                 server_address = Dns.GetHostAddresses(address)[0];
                 tcpclnt = new TcpClient();
                 var reconnection = tcpclnt.BeginConnect(server_address, port, null, null);//Asynchronusly waiting for connecting to the server
-                var timeout = reconnection.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1)); //waiting for 1s or until connected
-                if (!timeout)
+                var connected = reconnection.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1)); //waiting for 1s or until connected
+                if (!connected)
                 {
                     Console.WriteLine("Failed to connect.");
                     callback(false);
